@@ -141,6 +141,15 @@ namespace nfapinet
     /// </summary>
     public class NFAPI
     {
+        /// <summary>
+        /// Sets the handler that NFAPI_EH forwards to, then hands the driver Module1's event table.
+        /// </summary>
+        public static NF_STATUS nf_init(String driverName, NF_EventHandler pHandler)
+        {
+            NFAPI_EH.m_pHandler = pHandler;
+            return (NF_STATUS)Module1.nf_init(driverName, Module1.m_eh);
+        }
+
         public static void nf_free()
         {
             Module1.nf_free();
