@@ -25,14 +25,14 @@ unsafe class NFAPI_EH
     public static void tcpConnected(UInt64 id, nfapi._NF_TCP_CONN_INFO* pConnInfo)
     {
         nfapinet.NF_TCP_CONN_INFO ci = new nfapinet.NF_TCP_CONN_INFO();
-        Module1.convertTcpConn(ci, pConnInfo);
+        NativeMethods.convertTcpConn(ci, pConnInfo);
         m_pHandler.tcpConnected(id, ci);
     }
 
     public static void tcpClosed(UInt64 id, nfapi._NF_TCP_CONN_INFO* pConnInfo)
     {
         nfapinet.NF_TCP_CONN_INFO ci = new nfapinet.NF_TCP_CONN_INFO();
-        Module1.convertTcpConn(ci, pConnInfo);
+        NativeMethods.convertTcpConn(ci, pConnInfo);
         m_pHandler.tcpClosed(id, ci);
     }
 

@@ -23,7 +23,7 @@ namespace nfapinet
     };
 
     /// <summary>
-    /// Managed copy of a native TCP connection record, filled by Module1.convertTcpConn before each
+    /// Managed copy of a native TCP connection record, filled by NativeMethods.convertTcpConn before each
     /// TCP event reaches the handler.
     /// </summary>
     public class NF_TCP_CONN_INFO
@@ -141,43 +141,43 @@ namespace nfapinet
     public class NFAPI
     {
         /// <summary>
-        /// Sets the handler that NFAPI_EH forwards to, then hands the driver Module1's event table.
+        /// Sets the handler that NFAPI_EH forwards to, then hands the driver NativeMethods' event table.
         /// </summary>
         public static NF_STATUS nf_init(String driverName, NF_EventHandler pHandler)
         {
             NFAPI_EH.m_pHandler = pHandler;
-            return (NF_STATUS)Module1.nf_init(driverName, Module1.m_eh);
+            return (NF_STATUS)NativeMethods.nf_init(driverName, NativeMethods.m_eh);
         }
 
         public static void nf_free()
         {
-            Module1.nf_free();
+            NativeMethods.nf_free();
         }
 
-        public static NF_STATUS nf_tcpSetConnectionState(UInt64 id, int suspended) { return (NF_STATUS)Module1.nf_tcpSetConnectionState(id, suspended); }
+        public static NF_STATUS nf_tcpSetConnectionState(UInt64 id, int suspended) { return (NF_STATUS)NativeMethods.nf_tcpSetConnectionState(id, suspended); }
 
         /// <summary>
         /// The byte pointer is reinterpreted as sbyte to match the native signature, and the data
         /// is not changed.
         /// </summary>
-        public static unsafe NF_STATUS nf_tcpPostSend(UInt64 id, byte* buf, int len ) { return (NF_STATUS)Module1.nf_tcpPostSend(id, (sbyte*)buf, len); }
+        public static unsafe NF_STATUS nf_tcpPostSend(UInt64 id, byte* buf, int len ) { return (NF_STATUS)NativeMethods.nf_tcpPostSend(id, (sbyte*)buf, len); }
 
-        public static unsafe NF_STATUS nf_tcpPostReceive(UInt64 id, byte* buf, int len ) { return (NF_STATUS)Module1.nf_tcpPostReceive(id, (sbyte*)buf, len); }
+        public static unsafe NF_STATUS nf_tcpPostReceive(UInt64 id, byte* buf, int len ) { return (NF_STATUS)NativeMethods.nf_tcpPostReceive(id, (sbyte*)buf, len); }
 
-        public static NF_STATUS nf_tcpClose(UInt64 id) { return (NF_STATUS)Module1.nf_tcpClose(id); }
+        public static NF_STATUS nf_tcpClose(UInt64 id) { return (NF_STATUS)NativeMethods.nf_tcpClose(id); }
 
-        public static NF_STATUS nf_udpSetConnectionState(UInt64 id, int suspended) { return (NF_STATUS)Module1.nf_udpSetConnectionState(id, suspended); }
+        public static NF_STATUS nf_udpSetConnectionState(UInt64 id, int suspended) { return (NF_STATUS)NativeMethods.nf_udpSetConnectionState(id, suspended); }
 
-        public static NF_STATUS nf_deleteRules() { return (NF_STATUS)Module1.nf_deleteRules(); }
+        public static NF_STATUS nf_deleteRules() { return (NF_STATUS)NativeMethods.nf_deleteRules(); }
 
         /// <summary>
         /// Returns the native result unchanged rather than as an NF_STATUS.
         /// </summary>
-        public static UInt32 nf_setTCPTimeout(UInt32 timeout) { return Module1.nf_setTCPTimeout(timeout); }
+        public static UInt32 nf_setTCPTimeout(UInt32 timeout) { return NativeMethods.nf_setTCPTimeout(timeout); }
 
-        public static NF_STATUS nf_tcpDisableFiltering(UInt64 id) { return (NF_STATUS)Module1.nf_tcpDisableFiltering(id); }
+        public static NF_STATUS nf_tcpDisableFiltering(UInt64 id) { return (NF_STATUS)NativeMethods.nf_tcpDisableFiltering(id); }
 
-        public static NF_STATUS nf_udpDisableFiltering(UInt64 id) { return (NF_STATUS)Module1.nf_udpDisableFiltering(id); }
-        public static NF_STATUS nf_disableFiltering() { return (NF_STATUS)Module1.nf_disableFiltering(); }
+        public static NF_STATUS nf_udpDisableFiltering(UInt64 id) { return (NF_STATUS)NativeMethods.nf_udpDisableFiltering(id); }
+        public static NF_STATUS nf_disableFiltering() { return (NF_STATUS)NativeMethods.nf_disableFiltering(); }
     }
 }

@@ -42,7 +42,7 @@ namespace nfapi
 /// <summary>
 /// Native calls into the nfapi driver library.
 /// </summary>
-unsafe class Module1
+unsafe class NativeMethods
 {
     /// <summary>
     /// Static, so the collector never frees the delegates that native code calls.
