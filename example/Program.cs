@@ -5,7 +5,7 @@ using nfapinet;
 // PassThrough filters a TCP connection that the stand-in driver (stubs/) opens.
 Console.WriteLine($"nf_init: {NFAPI.nf_init("nfdriver", new PassThrough())}");
 byte[] info = new byte[67];
-info[4] = 42; info[8] = 2; info[9] = 2; // processId, direction NF_D_OUT, ip_family AF_INET
+info[4] = 42; info[8] = (byte)NF_DIRECTION.NF_D_OUT; info[9] = 2; // processId, direction, ip_family AF_INET
 new byte[] { 2, 0, 0x1F, 0x90, 127, 0, 0, 1 }.CopyTo(info, 11); // localAddress 127.0.0.1:8080
 new byte[] { 2, 0, 0, 80, 127, 0, 0, 1 }.CopyTo(info, 39); // remoteAddress 127.0.0.1:80
 Console.WriteLine($"open: {(NF_STATUS)Stub.nfstub_open(1, info)}");

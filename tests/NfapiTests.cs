@@ -17,7 +17,7 @@ public class NfapiTests
     static void Open(ulong id)
     {
         byte[] info = new byte[67];
-        info[4] = 7; info[8] = 1; info[9] = 2; // processId, direction, ip_family
+        info[4] = 7; info[8] = (byte)NF_DIRECTION.NF_D_IN; info[9] = 2; // processId, direction, ip_family
         new byte[] { 2, 0, 0, 80, 127, 0, 0, 1 }.CopyTo(info, 39);
         Stub.nfstub_open(id, info);
     }
